@@ -1,5 +1,4 @@
-// The host's part, with the stand-ins from stubs/: loads the plug-in as BepInEx does, then
-// runs the commands on its command line in order, one frame after each, printing the state.
+// The host's part (see README): loads the plug-in as BepInEx does, then runs its commands.
 using System;
 using System.Globalization;
 using Photon.Pun;
@@ -75,7 +74,7 @@ namespace brametia.TimeControl
             return true;
         }
 
-        // The next argument as a number; an optional one (a duration) is 0 where none is given.
+        // The next argument as a number; an optional one is 0 where none is given.
         private static float Number(bool optional = false)
         {
             float value;

@@ -138,10 +138,14 @@ namespace brametia.TimeControl
                     catch { }
                 }
 
-                Time.timeScale = _target;
-                // Physics step shrinks with the scale so fixed updates per real second stay the
-                // same, e.g. 0.02 at scale 0.5 gives 0.01.
-                Time.fixedDeltaTime = _defaultFixedDelta * _target;
+                // Only while an effect runs or ends; else the game's own scale stands.
+                if (Active || Scale != _target)
+                {
+                    Time.timeScale = _target;
+                    // Physics step shrinks with the scale so fixed updates per real second stay the
+                    // same, e.g. 0.02 at scale 0.5 gives 0.01.
+                    Time.fixedDeltaTime = _defaultFixedDelta * _target;
+                }
                 var pc = PlayerController.instance;
                 if (pc != null)
                 {

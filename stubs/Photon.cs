@@ -1,5 +1,4 @@
-// Stand-in for Photon PUN: one client's view of its room, kept in memory. The host or a
-// test sets CurrentRoom and IsMasterClient.
+// Stand-in for Photon PUN: one client's view of its room, kept in memory.
 using System.Collections.Generic;
 using ExitGames.Client.Photon;
 

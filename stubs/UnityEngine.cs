@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine (the host): only the members TimeControlLib calls, and the
-// engine's part it counts on: Awake on AddComponent, Update each frame, OnDestroy at quit.
+// Stand-in for the Unity engine (the host): the members called, and Awake on
+// AddComponent, Update each frame, OnDestroy at quit.
 using System;
 using System.Collections.Generic;
 using System.Reflection;

@@ -75,6 +75,8 @@ namespace brametia.TimeControl.Tests
             After(() => TimeControl.Fast(2f));
             Assert.Equal(1f, After(() => TimeControl.Restore()));
             Assert.Equal(Step, Time.fixedDeltaTime);
+            // Then the game's own pause stands.
+            Assert.Equal(0f, After(() => Time.timeScale = 0f));
         }
 
         [Fact]
